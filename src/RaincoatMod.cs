@@ -87,7 +87,7 @@ namespace RaincoatMod
                 // Scans this assembly for [HarmonyPatch] classes, which applies WetBlockPatch,
                 // using the plugin GUID as the Harmony id. Any exception during patching,
                 // including one from WetBlockPatch.TargetMethods, lands in the catch below.
-                Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly(), PluginGUID);
+                new Harmony(PluginGUID).PatchAll(Assembly.GetExecutingAssembly());
             }
             catch (Exception e)
             {
