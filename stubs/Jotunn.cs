@@ -123,12 +123,9 @@ namespace Jotunn.Managers
     {
         public static ItemManager Instance { get; } = new ItemManager();
 
-        public List<CustomItem> Items { get; } = new List<CustomItem>();
-
-        // Adds the item to the game; a config with requirements also becomes the game's recipe for it.
+        // Adds the item's prefab to the game's items; a config with requirements also becomes the game's recipe for it.
         public bool AddItem(CustomItem customItem)
         {
-            Items.Add(customItem);
             ObjectDB.instance.m_items.Add(customItem.ItemPrefab);
             ItemConfig config = customItem.Config;
             if (config.Requirements.Count == 0) return true;

@@ -95,10 +95,10 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        public Vector3[] vertices = new Vector3[0];
-        public Vector3[] normals = new Vector3[0];
-        public Vector2[] uv = new Vector2[0];
-        public int[] triangles = new int[0];
+        public Vector3[] vertices;
+        public Vector3[] normals;
+        public Vector2[] uv;
+        public int[] triangles;
     }
 
     public class Material : Object
