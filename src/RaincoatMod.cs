@@ -695,24 +695,25 @@ namespace RaincoatMod
         }
 
         /// <summary>
-        /// Uses two interleaved accumulators: num takes the characters at even positions and i
-        /// takes those at odd positions. Each step multiplies by 33 via (x &lt;&lt; 5) + x and then
-        /// XORs in the character, because + binds tighter than ^. For "ab", num takes 'a' and i
-        /// takes 'b'. The result combines them as num + i * 1566083941, and int overflow wraps.
+        /// Uses two interleaved accumulators: evenHash takes the characters at even positions and
+        /// oddHash takes those at odd positions. Each step multiplies by 33 via (x &lt;&lt; 5) + x
+        /// and then XORs in the character, because + binds tighter than ^. For "ab", evenHash takes
+        /// 'a' and oddHash takes 'b'. The result combines them as evenHash + oddHash * 1566083941,
+        /// and int overflow wraps.
         /// </summary>
         private static int StableHash(string str)
         {
-            int num = 5381;
-            int i = num;
+            int evenHash = 5381;
+            int oddHash = evenHash;
             for (int j = 0; j < str.Length && str[j] != '\0'; j += 2)
             {
-                num = (num << 5) + num ^ (int)str[j];
+                evenHash = (evenHash << 5) + evenHash ^ str[j];
                 // Breaks after the last character of an odd-length string, so str[j + 1] is never
                 // read past the end.
                 if (j == str.Length - 1 || str[j + 1] == '\0') break;
-                i = (i << 5) + i ^ (int)str[j + 1];
+                oddHash = (oddHash << 5) + oddHash ^ str[j + 1];
             }
-            return num + i * 1566083941;
+            return evenHash + oddHash * 1566083941;
         }
 
         internal static bool IsWet(object firstArg)
